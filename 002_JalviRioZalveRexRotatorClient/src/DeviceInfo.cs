@@ -30,9 +30,12 @@ namespace JalviRio.ZalveRex.Rotator.Client
 			}
 			this.EndPoint = client;
 		}
+		/// <summary>
+		/// The answer carries no device name, so the address serves as the name.
+		/// </summary>
 		public Device Create()
 		{
-			return null;
+			return new Device(EndPoint.Address.ToString(), EndPoint.Address.ToString(), EndPoint.Port);
 		}
 		public override string ToString()
 		{
