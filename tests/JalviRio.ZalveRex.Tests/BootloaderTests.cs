@@ -87,7 +87,7 @@ namespace JalviRio.ZalveRex.Tests
         [Fact]
         public void Discover_FindsAndDropsUnits()
         {
-            StandIn.RequireNamespace();
+            StandIn.RequireTestCommand();
             var found = new List<Discover.DeviceInfo>();
             var removed = new List<Discover.DeviceInfo>();
             Discover.DeviceDiscoveredEventHandler add = found.Add, remove = removed.Add;

@@ -30,11 +30,11 @@ namespace JalviRio.ZalveRex.Tests
         }
 
         /// <summary>
-        /// Discovery broadcasts on every interface, so it runs only in the test command's own
-        /// network namespace.
+        /// Discovery broadcasts on every interface, and the configuration is saved under HOME, so
+        /// those tests run only in the test command's own network namespace, with its private HOME.
         /// </summary>
-        public static void RequireNamespace() =>
-            Assert.True(BindSetting != null, "Discovery runs only through the README's test command, in its network namespace");
+        public static void RequireTestCommand() =>
+            Assert.True(BindSetting != null, "This test runs only through the README's test command");
 
         public static void WaitFor(Func<bool> condition, int seconds = 15)
         {
