@@ -28,6 +28,7 @@ namespace JalviRio.ZalveRex.Rotator
 
         private void ShowRotators()
         {
+            if (Controller.Rotators == null) return;
             lblStatus.Text = "";
             var selected = Math.Max(lstRotators.SelectedIndex, 0);
             lstRotators.Items.Clear();

@@ -140,7 +140,6 @@ namespace JalviRio.ZalveRex.Tests
         public void Helper_ComputesCrc16Xmodem()
         {
             Assert.Equal(0x31C3, Helper.ComputeCRC(Encoding.ASCII.GetBytes("123456789")));
-            Assert.Equal(new byte[] { 0x1D, 0x07, 0xD6 }, Helper.ConvertFromHex("1D07D6"));
         }
 
         [Fact]

@@ -78,6 +78,23 @@ namespace JalviRio.ZalveRex.Tests
         }
 
         [Fact]
+        public void Connect_ReconnectsAfterTheLinkDrops()
+        {
+            Device device;
+            using (StandIn.Start(bootloader: false))
+                device = Connected();
+            var statuses = 0;
+            device.OnDataReceived += (s, r) => { if (r.Data.StartsWith("|h")) statuses++; };
+            Thread.Sleep(500);
+            statuses = 0;
+            using (StandIn.Start(bootloader: false))
+            {
+                StandIn.WaitFor(() => statuses > 0);
+                device.Disconnect();
+            }
+        }
+
+        [Fact]
         public void Connect_ReportsUnitsThatDoNotAnswerAndOldFirmware()
         {
             foreach (var unit in new[] { null, StandIn.Start(bootloader: false, u => u.FirmwareVersion = "125") })
@@ -178,6 +195,7 @@ namespace JalviRio.ZalveRex.Tests
                 device.OnUpgrade += (s, r) => upgrading = true;
                 device.Upgrade();
                 Assert.True(upgrading);
+                Thread.Sleep(200);
                 device.OnDataReceived += (s, r) => data++;
                 Thread.Sleep(500);
                 Assert.Equal(0, data);

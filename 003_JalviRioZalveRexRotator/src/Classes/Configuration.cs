@@ -43,7 +43,7 @@ namespace JalviRio.ZalveRex.Rotator.Classes
         {
             get
             {
-                new Client.Device();
+                if (Client.Device.Registry == null) new Client.Device(); // its constructor opens the key
                 var folders = Client.Device.Registry.Name.Split('\\').Skip(2);
                 return Path.Combine(new[] { Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) }.Concat(folders).Concat(new[] { "Configuration.xml" }).ToArray());
             }
