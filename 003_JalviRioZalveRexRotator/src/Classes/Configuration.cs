@@ -23,8 +23,9 @@ namespace JalviRio.ZalveRex.Rotator.Classes
             {
                 if (current == null)
                 {
-                    if (File.Exists(FileName))
-                        using (var stream = File.OpenRead(FileName))
+                    var fileName = FileName;
+                    if (File.Exists(fileName))
+                        using (var stream = File.OpenRead(fileName))
                             current = (Configuration)new XmlSerializer(typeof(Configuration)).Deserialize(stream);
                     else
                         current = new Configuration();
