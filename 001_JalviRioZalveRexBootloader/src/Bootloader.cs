@@ -166,8 +166,7 @@ namespace JalviRio.ZalveRex.Bootloader
                         {
                             // The CRC is little-endian, matching FormatData. The frame is returned
                             // only if the CRC matches and there is at least one byte besides the
-                            // CRC. Otherwise parsing continues and may return whatever is left in
-                            // the buffer.
+                            // CRC. Otherwise parsing continues with the next frame, if any.
                             if (buff.Count > 1)
                             {
                                 ushort _crc = (ushort)(buff[buff.Count - 2] & 0x00FF);
@@ -199,9 +198,8 @@ namespace JalviRio.ZalveRex.Bootloader
                 }
             }
 
-            // Reached when no frame passes the check, so callers may receive partial or unchecked
-            // bytes.
-            return buff.ToArray();
+            // Reached when no frame passes the check: callers get no unchecked bytes.
+            throw new InvalidDataException("The reply failed its CRC check");
         }
 
         private void Reset()
@@ -291,6 +289,7 @@ namespace JalviRio.ZalveRex.Bootloader
                         {
                             Firmware = new Version(parsed[5], parsed[6], parsed[7], parsed[8] != 0xFF ? parsed[8] : 0);
                         }
+                        else Firmware = null;
                         break;
                     default:
                         throw new InvalidProgramException("Device does not have valid Genius Series Bootloader!");
@@ -433,9 +432,10 @@ namespace JalviRio.ZalveRex.Bootloader
                                     // Rotator units get short pauses around each packet write.
                                     if (DeviceType == DeviceType.ROTATOR_GENIUS) Thread.Sleep(50);
                                     var ret = Device.Receive();
-                                    // The reply content is not checked. Any received reply counts
-                                    // as an acknowledged packet.
+                                    // A reply that does not echo the write command refuses the
+                                    // packet, which is then sent again.
                                     var _parsed = ParseData(ret);
+                                    if (_parsed[0] != (byte)((int)CommandType.WRITE_FLASH + OldProtocol)) throw new IOException("The unit refused the packet");
                                     (ss as BackgroundWorker).ReportProgress(j++);
                                     if (DeviceType == DeviceType.ROTATOR_GENIUS) Thread.Sleep(10);
                                     break;
@@ -503,9 +503,8 @@ namespace JalviRio.ZalveRex.Bootloader
                 var buff = new List<byte>();
                 // Packets are filled with whole records while the total stays under the limit: 500
                 // bytes for Ethernet, 32 for HID and 900 otherwise. A single record at or above
-                // the limit would produce an empty packet without being dequeued, so the loop
-                // would never end.
-                while (binary.Any() && buff.Count + binary.Peek().Length < (Type == BootloaderType.Ethernet ? 500 : (Type == BootloaderType.HID ? 32 : 900)))
+                // the limit goes alone into a packet of its own.
+                while (binary.Any() && (buff.Count == 0 || buff.Count + binary.Peek().Length < (Type == BootloaderType.Ethernet ? 500 : (Type == BootloaderType.HID ? 32 : 900))))
                 {
                     buff.AddRange(binary.Dequeue());
                 }
@@ -522,7 +521,7 @@ namespace JalviRio.ZalveRex.Bootloader
             while (binary.Any())
             {
                 var buff = new List<byte>();
-                while (binary.Any() && buff.Count + binary.Peek().Length < (Type == BootloaderType.Ethernet ? 500 : (Type == BootloaderType.HID ? 32 : 900)))
+                while (binary.Any() && (buff.Count == 0 || buff.Count + binary.Peek().Length < (Type == BootloaderType.Ethernet ? 500 : (Type == BootloaderType.HID ? 32 : 900))))
                 {
                     buff.AddRange(binary.Dequeue());
                 }

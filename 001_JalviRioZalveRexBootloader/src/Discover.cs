@@ -30,11 +30,10 @@ namespace JalviRio.ZalveRex.Bootloader
             private DateTime _discovered { get; set; }
 
             /// <summary>
-            /// An entry is removed if it has not answered within 4 seconds. The receive timeout per
-            /// interface is 2 seconds, so a full pass over several interfaces can expire a device
-            /// that is still present.
+            /// An entry is removed once it has not answered during a whole pass over the addresses,
+            /// which waits 2 seconds on each: it last answered before that pass began.
             /// </summary>
-            internal bool DiscoverExpired => (DateTime.Now - _discovered).TotalSeconds > 4;
+            internal bool DiscoverExpired(DateTime passStart) => _discovered < passStart;
 
             /// <summary>
             /// The reply payload is hardware major, bootloader minor, bootloader major, device
@@ -92,20 +91,24 @@ namespace JalviRio.ZalveRex.Bootloader
         private static void Worker_DoWork(object sender, DoWorkEventArgs e)
         {
             // The list is replaced, not cleared, whenever a worker starts, so earlier references
-            // to Devices keep the old list.
-            _devices = new List<DeviceInfo>();
+            // to Devices keep the old list. A worker changes only its own list.
+            var devices = _devices = new List<DeviceInfo>();
             var sender2 = sender as BackgroundWorker;
+            DateTime lastPass = DateTime.MinValue, thisPass = DateTime.MinValue;
             while (!sender2.CancellationPending)
             {
+                lastPass = thisPass;
+                thisPass = DateTime.Now;
                 foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
                     if (nic.OperationalStatus == OperationalStatus.Up && nic.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                     {
                         foreach (var cast in nic.GetIPProperties().UnicastAddresses)
                             if (cast.Address.AddressFamily == AddressFamily.InterNetwork) // Works for IPv4, for IPv6 link local should be constructed from MAC and used
                             {
+                                UdpClient client = null;
                                 try
                                 {
-                                    var client = new UdpClient();
+                                    client = new UdpClient();
                                     client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
                                     client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, true);
                                     client.Client.Bind(new IPEndPoint(cast.Address, 0));
@@ -117,7 +120,8 @@ namespace JalviRio.ZalveRex.Bootloader
                                     byte[] ret = null;
                                     // The receive loop ends only when the 2-second receive timeout
                                     // throws, and the empty catch swallows that exception. A
-                                    // socket is created for every address on every pass.
+                                    // socket is created for every address on every pass, and
+                                    // closed after it.
                                     while ((ret = client.Receive(ref ep)) != null)
                                     {
                                         Console.WriteLine(ep.ToString());
@@ -125,15 +129,19 @@ namespace JalviRio.ZalveRex.Bootloader
                                     }
                                 }
                                 catch { }
+                                finally { client?.Close(); }
 
                                 // Expired entries are removed on the worker thread, while
-                                // additions happen in ProgressChanged, so both paths change the
-                                // same list.
-                                var gone = _devices.Where(it => it.DiscoverExpired).ToList();
-                                foreach (var i in gone)
+                                // additions happen in ProgressChanged, so both paths lock the
+                                // list.
+                                lock (devices)
                                 {
-                                    _devices.Remove(i);
-                                    sender2.ReportProgress(100, i);
+                                    var gone = devices.Where(it => it.DiscoverExpired(lastPass)).ToList();
+                                    foreach (var i in gone)
+                                    {
+                                        devices.Remove(i);
+                                        sender2.ReportProgress(100, i);
+                                    }
                                 }
                             }
 
@@ -143,8 +151,8 @@ namespace JalviRio.ZalveRex.Bootloader
 
         private static void Worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            // Reports that arrive after Stop are dropped because Worker is already null.
-            if (Worker!=null && !Worker.CancellationPending)
+            // Reports that arrive after Stop, or from a worker that Stop cancelled, are dropped.
+            if (sender == Worker && !Worker.CancellationPending)
             {
                 var newDevice = e.UserState as DeviceInfo;
                 switch (e.ProgressPercentage)
@@ -152,14 +160,17 @@ namespace JalviRio.ZalveRex.Bootloader
                     case 0: // ADD OR UPDATE
                         // Devices are identified by IP address and port, so a unit that changes
                         // address appears as a new device.
-                        var existing = _devices.FirstOrDefault(it => it.EndPoint.Equals(newDevice.EndPoint));
-                        if (existing == null)
+                        lock (_devices)
                         {
-                            _devices.Add(newDevice);
-                            DeviceDiscovered?.Invoke(newDevice);
+                            var existing = _devices.FirstOrDefault(it => it.EndPoint.Equals(newDevice.EndPoint));
+                            if (existing == null)
+                            {
+                                _devices.Add(newDevice);
+                                DeviceDiscovered?.Invoke(newDevice);
+                            }
+                            else
+                                existing.Update(newDevice);
                         }
-                        else
-                            existing.Update(newDevice);
                         break;
                     case 100: // REMOVED
                         DeviceRemoved?.Invoke(newDevice);
@@ -175,7 +186,8 @@ namespace JalviRio.ZalveRex.Bootloader
                 Console.WriteLine(@"Stopping discovery");
                 Worker.CancelAsync();
                 // Clearing Worker allows Start to create a new worker, even if the cancelled one
-                // is still finishing its current pass.
+                // is still finishing its current pass; that one's reports are dropped, and it
+                // changes only its own list.
                 Worker = null;
             }
         }

@@ -32,6 +32,7 @@ namespace JalviRio.ZalveRex.Bootloader
         {
             HexLines = File.ReadAllLines(FileName);
             Version = new Version("1.0.0"); // default unsigned version for legacy firmware files
+            DeviceType = DeviceType.INVALID; // unsigned until a valid header says otherwise
             // A file needs at least two lines. Otherwise there is nothing left to upload once the
             // header is removed.
             if (!(HexLines.Length > 1)) throw new InvalidDataException("Hex file is not valid binary firmware");
@@ -40,7 +41,7 @@ namespace JalviRio.ZalveRex.Bootloader
             {
                 var firmSignature = HexLines[0].Substring(1).Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
                 // Header lines with a number of fields other than three are left in place. They
-                // then fail the ":" check only if they are not the first line.
+                // then fail the ":" check.
                 if (firmSignature.Length == 3)
                 {
                     try
@@ -55,8 +56,8 @@ namespace JalviRio.ZalveRex.Bootloader
                     }
                 }
             }
-            // The check skips the first line, so a leftover "#" header line passes it.
-            if (HexLines.Skip(1).Any(it => !it.StartsWith(":"))) throw new InvalidDataException("Hex file is not valid binary firmware");
+            // Every line left must be a hex record, so a leftover "#" header line fails it.
+            if (HexLines.Any(it => !it.StartsWith(":"))) throw new InvalidDataException("Hex file is not valid binary firmware");
         }
         internal List<byte[]> GetPackage(BootloaderType type, DeviceType deviceType)
         {
@@ -68,8 +69,9 @@ namespace JalviRio.ZalveRex.Bootloader
             {
                 var buff = new List<byte>();
                 // Rotator units over Ethernet allow 512-byte packets instead of 500. The limits
-                // are exclusive, and records are never split across packets.
-                while (binary.Any() && buff.Count + binary.Peek().Length < (type == BootloaderType.Ethernet ? (deviceType == DeviceType.ROTATOR_GENIUS ? 512 : 500) : (type == BootloaderType.HID ? 32 : 900)))
+                // are exclusive, and records are never split across packets: a record at or above
+                // the limit goes alone into a packet of its own.
+                while (binary.Any() && (buff.Count == 0 || buff.Count + binary.Peek().Length < (type == BootloaderType.Ethernet ? (deviceType == DeviceType.ROTATOR_GENIUS ? 512 : 500) : (type == BootloaderType.HID ? 32 : 900))))
                 {
                     buff.AddRange(binary.Dequeue());
                 }

@@ -93,11 +93,16 @@ namespace JalviRio.ZalveRex.Tests
             Discover.DeviceDiscoveredEventHandler add = found.Add, remove = removed.Add;
             Discover.DeviceDiscovered += add;
             Discover.DeviceRemoved += remove;
+            var unit = StandIn.Start(bootloader: true);
             try
             {
-                var unit = StandIn.Start(bootloader: true);
                 Discover.Start();
-                StandIn.WaitFor(() => found.Count > 0);
+                // The unit answers on each of the namespace's two addresses; a pass over both
+                // outlasts the 4 seconds that an entry once had.
+                StandIn.WaitFor(() => found.Count > 1);
+                var sockets = Directory.GetFiles("/proc/self/fd").Length;
+                Thread.Sleep(6000);
+                Assert.Empty(removed);
                 var device = found[0];
                 Assert.Contains(device, Discover.Devices);
                 Assert.Equal(DeviceType.ROTATOR_GENIUS, device.Device);
@@ -107,9 +112,11 @@ namespace JalviRio.ZalveRex.Tests
                 unit.Dispose();
                 StandIn.WaitFor(() => removed.Contains(device));
                 Assert.DoesNotContain(device, Discover.Devices);
+                Assert.True(Directory.GetFiles("/proc/self/fd").Length <= sockets, "Discovery leaves its sockets open");
             }
             finally
             {
+                unit.Dispose();
                 Discover.Stop();
                 Discover.DeviceDiscovered -= add;
                 Discover.DeviceRemoved -= remove;
@@ -162,7 +169,7 @@ namespace JalviRio.ZalveRex.Tests
         [Fact]
         public void Upload_ErasesWritesPacketsAndStartsTheApplication()
         {
-            using (var unit = StandIn.Start(bootloader: true))
+            using (var unit = StandIn.Start(bootloader: true, it => it.RefusedWrites = 1))
             {
                 var lines = StandIn.HexLines(40);
                 var firmware = new Firmware(TempHex(Helper.SignHexFile(lines, DeviceType.ROTATOR_GENIUS, new Version(1, 5, 0), "secret")));
@@ -215,7 +222,7 @@ namespace JalviRio.ZalveRex.Tests
         [Fact]
         public void ReservedMemory_WritesReadsAndErases()
         {
-            using (StandIn.Start(bootloader: true))
+            using (var unit = StandIn.Start(bootloader: true))
             {
                 var bootloader = Open();
                 var data = new byte[] { 1, 4, 16, 255 };
@@ -223,6 +230,8 @@ namespace JalviRio.ZalveRex.Tests
                 Assert.Equal(data.Concat(new byte[28]), bootloader.ReadReserved(3));
                 Assert.True(Completes(done => bootloader.EraseReserved(done)));
                 Assert.Equal(Enumerable.Repeat((byte)0xFF, 32), bootloader.ReadReserved(3));
+                unit.CorruptReplyTo = 0xF5;
+                Assert.Throws<InvalidDataException>(() => bootloader.ReadReserved(3));
             }
         }
     }
