@@ -44,16 +44,16 @@ namespace JalviRio.ZalveRex.Rotator.Client
 							try
 							{
 								UdpClient udp = new UdpClient();
-								udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
-								// Broadcasts stay on the bound interface's segment and are not
-								// routed.
-								udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, true);
-								udp.Client.Bind(new IPEndPoint(ip.Address, 0));
-								udp.Client.ReceiveTimeout = timeout;
-								byte[] dgram = UTF8Encoding.UTF8.GetBytes("|I");
-								udp.Send(dgram, dgram.Length, new IPEndPoint(IPAddress.Broadcast, 9006));
 								try
 								{
+									udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
+									// Broadcasts stay on the bound interface's segment and are not
+									// routed.
+									udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, true);
+									udp.Client.Bind(new IPEndPoint(ip.Address, 0));
+									udp.Client.ReceiveTimeout = timeout;
+									byte[] dgram = UTF8Encoding.UTF8.GetBytes("|I");
+									udp.Send(dgram, dgram.Length, new IPEndPoint(IPAddress.Broadcast, 9006));
 									DateTime start = DateTime.Now;
 									// Each Receive waits up to timeout, but listening on one
 									// address never lasts much beyond 3 seconds in total.
@@ -183,8 +183,9 @@ namespace JalviRio.ZalveRex.Rotator.Client
 
 		public Device()
 		{
-			// The key is static, so every construction reopens the one key that all devices share.
-			Registry = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\BRATALIN Signature\Rotator Genius");
+			// The key is static: the first construction opens the one key that all devices share.
+			if (Registry == null)
+				Registry = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\BRATALIN Signature\Rotator Genius");
 		}
 		public Device(string name, string address, int port) : this()
 		{
@@ -224,8 +225,6 @@ namespace JalviRio.ZalveRex.Rotator.Client
 				DoSimulator();
 			else
 			{
-				// Only the first resolved address is used.
-				Endpoint = new IPEndPoint((from it in Dns.GetHostAddresses(Address) select it).FirstOrDefault(), Port);
 				while (!((BackgroundWorker)sender).CancellationPending)
 				{
 					if(Client == null || (Client != null && !Client.Connected))
@@ -243,11 +242,15 @@ namespace JalviRio.ZalveRex.Rotator.Client
 						}
 						try
 						{
+							// Only the first resolved address is used. A name that does not
+							// resolve is reported and tried again, as an unreachable unit is.
+							Endpoint = new IPEndPoint((from it in Dns.GetHostAddresses(Address) select it).FirstOrDefault(), Port);
 							InitializeConnection();
 						}
 						catch (Exception ex)
 						{
 							Worker.ReportProgress(1, ex.Message);
+							Client?.Close();
 							Client = null;
 							// Reconnects roughly every 500 ms until cancelled.
 							Thread.Sleep(500);
@@ -263,7 +266,7 @@ namespace JalviRio.ZalveRex.Rotator.Client
 						{
 							Monitor.Enter(Lock);
 							SendMessage("|v");
-							string ver = Encoding.UTF8.GetString(buffer = ReadMessage(72));
+							string ver = Encoding.UTF8.GetString(ReadMessage(72));
 							// Example: "v134" gives version 1.3.4.
 							var m = Regex.Match(ver, @"v(\d)(\d)(\d)");
 							if (!m.Success || (Version = new Version(Int32.Parse(m.Groups[1].Value), Int32.Parse(m.Groups[2].Value), Int32.Parse(m.Groups[3].Value))) < new Version(1, 3))
@@ -680,24 +683,33 @@ namespace JalviRio.ZalveRex.Rotator.Client
 		/// </summary>
 		public void GoTo(int rotator, int angle)
 		{
-			Monitor.Enter(Lock);
-			SendMessage("|A" + (rotator + 1) + String.Format("{0:D3}", angle));
-			byte[] buffer = ReadMessage(72);
-			Monitor.Exit(Lock);
+			try
+			{
+				Monitor.Enter(Lock);
+				SendMessage("|A" + (rotator + 1) + String.Format("{0:D3}", angle));
+				byte[] buffer = ReadMessage(72);
+			}
+			finally { Monitor.Exit(Lock); }
 		}
 		public void GoCW(int rotator)
 		{
-			Monitor.Enter(Lock);
-			SendMessage("|P" + (rotator + 1));
-			byte[] buffer = ReadMessage(72);
-			Monitor.Exit(Lock);
+			try
+			{
+				Monitor.Enter(Lock);
+				SendMessage("|P" + (rotator + 1));
+				byte[] buffer = ReadMessage(72);
+			}
+			finally { Monitor.Exit(Lock); }
 		}
 		public void GoCCW(int rotator)
 		{
-			Monitor.Enter(Lock);
-			SendMessage("|M" + (rotator + 1));
-			byte[] buffer = ReadMessage(72);
-			Monitor.Exit(Lock);
+			try
+			{
+				Monitor.Enter(Lock);
+				SendMessage("|M" + (rotator + 1));
+				byte[] buffer = ReadMessage(72);
+			}
+			finally { Monitor.Exit(Lock); }
 		}
 		/// <summary>
 		/// Sends |D up to six times. Returns null if no reply matches "active:positions:values;"
@@ -714,7 +726,8 @@ namespace JalviRio.ZalveRex.Rotator.Client
 				{
 					SendMessage("|D");
 					Thread.Sleep(100);
-					byte[] buffer = ReadMessage(72);
+					// The simulator keeps no corrections and reads no reply, so it gets null.
+					byte[] buffer = ReadMessage(72) ?? new byte[0];
 					string data = Encoding.UTF8.GetString(buffer);
 					Match m = Regex.Match(data, @"^(\d):(4|8):([:\-\d]+);(\d):(4|8):([\-:\d]+)");
 					if (m.Success)
@@ -750,28 +763,37 @@ namespace JalviRio.ZalveRex.Rotator.Client
 		}
 		public void SetCorrections(int rotator, int[] corrs)
 		{
-			Monitor.Enter(Lock);
-			// Example: rotator 1 with {1,-2,0,3} sends "|K2:1:-2:0:3".
-			SendMessage("|K" + (rotator + 1) + ":" + String.Join(":", (from it in corrs select it.ToString()).ToArray()));
-			byte[] buffer = ReadMessage(72);
-			Monitor.Exit(Lock);
+			try
+			{
+				Monitor.Enter(Lock);
+				// Example: rotator 1 with {1,-2,0,3} sends "|K2:1:-2:0:3".
+				SendMessage("|K" + (rotator + 1) + ":" + String.Join(":", (from it in corrs select it.ToString()).ToArray()));
+				byte[] buffer = ReadMessage(72);
+			}
+			finally { Monitor.Exit(Lock); }
 		}
 		public void Stop()
 		{
-			Monitor.Enter(Lock);
-			SendMessage("|S");
-			byte[] buffer = ReadMessage(72);
-			Monitor.Exit(Lock);
+			try
+			{
+				Monitor.Enter(Lock);
+				SendMessage("|S");
+				byte[] buffer = ReadMessage(72);
+			}
+			finally { Monitor.Exit(Lock); }
 		}
 		public void Configure(int ix, Rotator rotator)
 		{
-			Monitor.Enter(Lock);
-			// ix is sent as given, unlike the +1 in other commands. Example: 1, 10, 95, offset -5,
-			// "Beam" gives "|c1010095A  -5Beam        " (26 characters).
-			string t = String.Format("|c{0}{1:D3}{2:D3}A{3}{4}", ix, rotator.Limit_CW, rotator.Limit_CCW, rotator.Offset.ToString().PadLeft(4).Substring(0, 4), rotator.Name.PadRight(12).Substring(0, 12));
-			SendMessage(t);
-			byte[] buffer = ReadMessage(72);
-			Monitor.Exit(Lock);
+			try
+			{
+				Monitor.Enter(Lock);
+				// ix is sent as given, unlike the +1 in other commands. Example: 1, 10, 95, offset -5,
+				// "Beam" gives "|c1010095A  -5Beam        " (26 characters).
+				string t = String.Format("|c{0}{1:D3}{2:D3}A{3}{4}", ix, rotator.Limit_CW, rotator.Limit_CCW, rotator.Offset.ToString().PadLeft(4).Substring(0, 4), rotator.Name.PadRight(12).Substring(0, 12));
+				SendMessage(t);
+				byte[] buffer = ReadMessage(72);
+			}
+			finally { Monitor.Exit(Lock); }
 		}
 		/// <summary>
 		/// Stops the worker and raises OnUpgrade while holding Lock. Then it drops the connection

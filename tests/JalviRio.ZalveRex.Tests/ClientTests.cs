@@ -27,6 +27,16 @@ namespace JalviRio.ZalveRex.Tests
             return device.Rotators[index];
         }
 
+        /// <summary>
+        /// After a command that failed, the status keeps coming.
+        /// </summary>
+        static void StillPolled(Device device)
+        {
+            var received = false;
+            device.OnDataReceived += (s, r) => received = true;
+            StandIn.WaitFor(() => received);
+        }
+
         [Fact]
         public void Discover_FindsControllers_AndCreatesDevices()
         {
@@ -109,6 +119,14 @@ namespace JalviRio.ZalveRex.Tests
                     Assert.Null(device.Version);
                     device.Disconnect();
                 }
+            // Inside the test command's namespace the name fails at once, and no lookup leaves it.
+            StandIn.RequireTestCommand();
+            var unresolved = new Device("unit", "unit.invalid", StandIn.AppPort);
+            string unresolvedError = null;
+            unresolved.OnConnectionError += (s, r) => unresolvedError = r.Data;
+            unresolved.Connect();
+            StandIn.WaitFor(() => unresolvedError != null);
+            unresolved.Disconnect();
         }
 
         [Fact]
@@ -123,6 +141,7 @@ namespace JalviRio.ZalveRex.Tests
             WaitForRotator(device, 0, r => !r.IsRotating);
             device.Configure(1, new Rotator.Client.Rotator { Limit_CW = 20, Limit_CCW = 90, Offset = 0, Name = "Mast" });
             WaitForRotator(device, 0, r => r.Name == "Mast");
+            Assert.Null(device.GetCorrections());
             device.Disconnect();
 
             var again = Connected("simulator", 1);
@@ -135,7 +154,7 @@ namespace JalviRio.ZalveRex.Tests
         [Fact]
         public void Turn_GoToGoCwGoCcwAndStop()
         {
-            using (StandIn.Start(bootloader: false))
+            using (var unit = StandIn.Start(bootloader: false))
             {
                 var device = Connected();
                 device.GoTo(0, 120);
@@ -148,6 +167,9 @@ namespace JalviRio.ZalveRex.Tests
                 WaitForRotator(device, 1, r => r.IsRotatingCCW);
                 device.Stop();
                 WaitForRotator(device, 1, r => !r.IsRotating);
+                unit.Unanswered = "A";
+                Assert.Throws<System.IO.IOException>(() => device.GoTo(0, 90));
+                StillPolled(device);
                 device.Disconnect();
             }
         }
@@ -172,7 +194,7 @@ namespace JalviRio.ZalveRex.Tests
         [Fact]
         public void Configure_SetsLimitsOffsetAndName()
         {
-            using (StandIn.Start(bootloader: false))
+            using (var unit = StandIn.Start(bootloader: false))
             {
                 var device = Connected();
                 device.Configure(1, new Rotator.Client.Rotator { Limit_CW = 350, Limit_CCW = 20, Offset = -5, Name = "Beam" });
@@ -180,6 +202,9 @@ namespace JalviRio.ZalveRex.Tests
                 Assert.Equal(350, rotator.Limit_CW);
                 Assert.Equal(20, rotator.Limit_CCW);
                 Assert.Equal(-5, rotator.Offset);
+                unit.Unanswered = "c";
+                Assert.Throws<System.IO.IOException>(() => device.Configure(1, rotator));
+                StillPolled(device);
                 device.Disconnect();
             }
         }
