@@ -169,9 +169,9 @@ namespace JalviRio.ZalveRex.Bootloader
                             // CRC. Otherwise parsing continues with the next frame, if any.
                             if (buff.Count > 1)
                             {
-                                ushort _crc = (ushort)(buff[buff.Count - 2] & 0x00FF);
-                                _crc |= (ushort)((buff[buff.Count - 1] << 8) & 0xFF00);
-                                if (Helper.ComputeCRC(buff.ToArray(), buff.Count - 2) == _crc)
+                                ushort crc = (ushort)(buff[buff.Count - 2] & 0x00FF);
+                                crc |= (ushort)((buff[buff.Count - 1] << 8) & 0xFF00);
+                                if (Helper.ComputeCRC(buff.ToArray(), buff.Count - 2) == crc)
                                 {
                                     if (buff.Count > 2)
                                     {
@@ -415,9 +415,9 @@ namespace JalviRio.ZalveRex.Bootloader
                 if (!firmware.Signed) throw new InvalidOperationException("Firmware file does not have valid signature!");
                 if (firmware.DeviceType != DeviceType) throw new InvalidOperationException($"Firmware is not signed for {DeviceName}!");
                 var package = firmware.GetPackage(Type, DeviceType);
-                using (var Worker = new BackgroundWorker() { WorkerReportsProgress = true })
+                using (var worker = new BackgroundWorker() { WorkerReportsProgress = true })
                 {                    
-                    Worker.DoWork += delegate (object ss, DoWorkEventArgs ee)
+                    worker.DoWork += delegate (object ss, DoWorkEventArgs ee)
                     {
                         Device.ReceiveTimeout = 5000;
                         int j = 1;
@@ -434,8 +434,8 @@ namespace JalviRio.ZalveRex.Bootloader
                                     var ret = Device.Receive();
                                     // A reply that does not echo the write command refuses the
                                     // packet, which is then sent again.
-                                    var _parsed = ParseData(ret);
-                                    if (_parsed[0] != (byte)((int)CommandType.WRITE_FLASH + OldProtocol)) throw new IOException("The unit refused the packet");
+                                    var parsed = ParseData(ret);
+                                    if (parsed[0] != (byte)((int)CommandType.WRITE_FLASH + OldProtocol)) throw new IOException("The unit refused the packet");
                                     (ss as BackgroundWorker).ReportProgress(j++);
                                     if (DeviceType == DeviceType.ROTATOR_GENIUS) Thread.Sleep(10);
                                     break;
@@ -455,11 +455,11 @@ namespace JalviRio.ZalveRex.Bootloader
                         Device.Close();
                         Device = null;
                     };
-                    Worker.ProgressChanged += delegate (object ss, ProgressChangedEventArgs ee)
+                    worker.ProgressChanged += delegate (object ss, ProgressChangedEventArgs ee)
                     {
                         onProgress(ee.ProgressPercentage);
                     };
-                    Worker.RunWorkerCompleted += delegate (object ss, RunWorkerCompletedEventArgs ee)
+                    worker.RunWorkerCompleted += delegate (object ss, RunWorkerCompletedEventArgs ee)
                     {
                         if (ee.Error != null) onProgress(ee.Error);
                         onComplete(ee.Error == null);
@@ -467,7 +467,7 @@ namespace JalviRio.ZalveRex.Bootloader
 
                     EraseProgram(delegate (bool success)
                     {
-                        if (success) Worker.RunWorkerAsync();
+                        if (success) worker.RunWorkerAsync();
                         else
                         {
                             onProgress(new InvalidOperationException("Unable to erase firmware prior to uploading!"));
@@ -544,8 +544,8 @@ namespace JalviRio.ZalveRex.Bootloader
             if (Connect())
             {
                 if (Version < new Version(BOOTLOADER_VERSION)) throw new Exception("Reading reserved memory not supported in this version of bootloader!");
-                var runMsg = FormatData(CommandType.READ_RESERVED, block);
-                Device.Send(runMsg, runMsg.Length);
+                var readMsg = FormatData(CommandType.READ_RESERVED, block);
+                Device.Send(readMsg, readMsg.Length);
                 var ret = Device.Receive();
                 var parsed = ParseData(ret);
                 // The reply has a status byte followed by a 32-byte block.
@@ -595,8 +595,8 @@ namespace JalviRio.ZalveRex.Bootloader
                 // than 32 bytes makes Array.Copy throw.
                 var buffer = new byte[32];
                 Array.Copy(data, buffer, data.Length);
-                var runMsg = FormatData(CommandType.WRITE_RESERVED, (new byte[] { block }).Concat(buffer).ToArray());
-                Device.Send(runMsg, runMsg.Length);
+                var writeMsg = FormatData(CommandType.WRITE_RESERVED, (new byte[] { block }).Concat(buffer).ToArray());
+                Device.Send(writeMsg, writeMsg.Length);
                 var ret = Device.Receive();
                 var parsed = ParseData(ret);
                 // A successful write is acknowledged by a reply with only a status byte and the

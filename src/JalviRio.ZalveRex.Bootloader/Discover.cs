@@ -27,13 +27,13 @@ namespace JalviRio.ZalveRex.Bootloader
             public Version Bootloader { get; set; }
             public DeviceType Device { get; set; }
             public Version Firmware { get; set; }
-            private DateTime _discovered { get; set; }
+            private DateTime LastAnswered { get; set; }
 
             /// <summary>
             /// An entry is removed once it has not answered during a whole pass over the addresses,
             /// which waits 2 seconds on each: it last answered before that pass began.
             /// </summary>
-            internal bool DiscoverExpired(DateTime passStart) => _discovered < passStart;
+            internal bool DiscoverExpired(DateTime passStart) => LastAnswered < passStart;
 
             /// <summary>
             /// The reply payload is hardware major, bootloader minor, bootloader major, device
@@ -50,7 +50,7 @@ namespace JalviRio.ZalveRex.Bootloader
                 {
                     Firmware = new Version(data[4], data[5], data[6], data[7] != 0xFF ? data[7] : 0);
                 }
-                _discovered = DateTime.Now;
+                LastAnswered = DateTime.Now;
             }
             internal void Update(DeviceInfo info)
             {
@@ -58,7 +58,7 @@ namespace JalviRio.ZalveRex.Bootloader
                 Bootloader = info.Bootloader;
                 Device = info.Device;
                 Firmware = info.Firmware;
-                _discovered = DateTime.Now;
+                LastAnswered = DateTime.Now;
             }
             public override string ToString()
             {
@@ -93,9 +93,9 @@ namespace JalviRio.ZalveRex.Bootloader
             // The list is replaced, not cleared, whenever a worker starts, so earlier references
             // to Devices keep the old list. A worker changes only its own list.
             var devices = _devices = new List<DeviceInfo>();
-            var sender2 = sender as BackgroundWorker;
+            var worker = sender as BackgroundWorker;
             DateTime lastPass = DateTime.MinValue, thisPass = DateTime.MinValue;
-            while (!sender2.CancellationPending)
+            while (!worker.CancellationPending)
             {
                 lastPass = thisPass;
                 thisPass = DateTime.Now;
@@ -125,7 +125,7 @@ namespace JalviRio.ZalveRex.Bootloader
                                     while ((ret = client.Receive(ref ep)) != null)
                                     {
                                         Console.WriteLine(ep.ToString());
-                                        sender2.ReportProgress(0, new DeviceInfo(ep, ret));
+                                        worker.ReportProgress(0, new DeviceInfo(ep, ret));
                                     }
                                 }
                                 catch { }
@@ -140,7 +140,7 @@ namespace JalviRio.ZalveRex.Bootloader
                                     foreach (var i in gone)
                                     {
                                         devices.Remove(i);
-                                        sender2.ReportProgress(100, i);
+                                        worker.ReportProgress(100, i);
                                     }
                                 }
                             }
