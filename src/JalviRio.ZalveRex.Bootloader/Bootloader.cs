@@ -260,9 +260,6 @@ namespace JalviRio.ZalveRex.Bootloader
                 }
 
                 var parsed = ParseData(data);
-                // This string is the bytes between the status byte and the CRC, in reverse order.
-                // It is not used after this point.
-                var Identity = BitConverter.ToString(parsed.Skip(1).Take(parsed.Length - 3).Reverse().ToArray());
                 // The reply length identifies the protocol. 5 bytes is an old station bootloader
                 // with no payload. 6 bytes carries type and version. 11 bytes also carries
                 // hardware and firmware versions, where 0xFF means no firmware or a release build.
@@ -372,9 +369,9 @@ namespace JalviRio.ZalveRex.Bootloader
                             Device.ReceiveTimeout = 15000; // First connect takes really long...
                             var ret = Device.Receive();
                             var parsed = ParseData(ret);
-                            // Success is a reply status of 0xF1, shifted by the old-protocol
-                            // offset. For a 1.0 bootloader that is 0xF1 - 239 = 2.
-                            ee.Result = (parsed[0] == (byte)(0xF1 + OldProtocol));
+                            // Success is a reply status of ERASE_PROGRAM (0xF1), shifted by the
+                            // old-protocol offset. For a 1.0 bootloader that is 0xF1 - 239 = 2.
+                            ee.Result = (parsed[0] == (byte)((int)CommandType.ERASE_PROGRAM + OldProtocol));
                         }
                         catch { ee.Result = false; }
                     };
@@ -570,7 +567,7 @@ namespace JalviRio.ZalveRex.Bootloader
                             Device.ReceiveTimeout = 15000; // First connect takes really long...
                             var ret = Device.Receive();
                             var parsed = ParseData(ret);
-                            ee.Result = (parsed[0] == 0xF6);
+                            ee.Result = (parsed[0] == (byte)CommandType.ERASE_RESERVED);
                         }
                         catch { ee.Result = false; }
                     };
