@@ -244,7 +244,7 @@ namespace JalviRio.ZalveRex.Rotator.Client
 						{
 							// Only the first resolved address is used. A name that does not
 							// resolve is reported and tried again, as an unreachable unit is.
-							Endpoint = new IPEndPoint((from it in Dns.GetHostAddresses(Address) select it).FirstOrDefault(), Port);
+							Endpoint = new IPEndPoint(Dns.GetHostAddresses(Address).FirstOrDefault(), Port);
 							InitializeConnection();
 						}
 						catch (Exception ex)
@@ -414,7 +414,7 @@ namespace JalviRio.ZalveRex.Rotator.Client
 							dir = 1;
 						else
 							dir = -1;
-						r.Rotation = (byte)(dir == 1 ? 1 : 2);
+						r.Rotation = dir == 1 ? 1 : 2;
 						// |S sets Rotation to 0, which ends this loop.
 						while (r.Azimuth != r.Target && r.IsRotating)
 						{
@@ -440,7 +440,7 @@ namespace JalviRio.ZalveRex.Rotator.Client
 					Rotator r = Simulator.Rotators[rot-1];
 					Thread t = new Thread(() =>
 					{
-						r.Rotation = (byte)(effect == 1 ? 1 : 2);
+						r.Rotation = effect == 1 ? 1 : 2;
 						// 999 marks a move that has no goto target.
 						r.Target = 999;
 						r.Start = 999;
@@ -538,8 +538,8 @@ namespace JalviRio.ZalveRex.Rotator.Client
 			if (!IsSimulator)
 			{
 				byte[] buffer = new byte[length];
-				int chunk = this.Client.GetStream().Read(buffer, 0, length);
-				Console.WriteLine(System.Text.Encoding.ASCII.GetString(buffer));
+				this.Client.GetStream().Read(buffer, 0, length);
+				Console.WriteLine(Encoding.ASCII.GetString(buffer));
 				return buffer;
 			}
 			else
@@ -687,7 +687,7 @@ namespace JalviRio.ZalveRex.Rotator.Client
 			{
 				Monitor.Enter(Lock);
 				SendMessage("|A" + (rotator + 1) + String.Format("{0:D3}", angle));
-				byte[] buffer = ReadMessage(72);
+				ReadMessage(72);
 			}
 			finally { Monitor.Exit(Lock); }
 		}
@@ -697,7 +697,7 @@ namespace JalviRio.ZalveRex.Rotator.Client
 			{
 				Monitor.Enter(Lock);
 				SendMessage("|P" + (rotator + 1));
-				byte[] buffer = ReadMessage(72);
+				ReadMessage(72);
 			}
 			finally { Monitor.Exit(Lock); }
 		}
@@ -707,7 +707,7 @@ namespace JalviRio.ZalveRex.Rotator.Client
 			{
 				Monitor.Enter(Lock);
 				SendMessage("|M" + (rotator + 1));
-				byte[] buffer = ReadMessage(72);
+				ReadMessage(72);
 			}
 			finally { Monitor.Exit(Lock); }
 		}
@@ -768,7 +768,7 @@ namespace JalviRio.ZalveRex.Rotator.Client
 				Monitor.Enter(Lock);
 				// Example: rotator 1 with {1,-2,0,3} sends "|K2:1:-2:0:3".
 				SendMessage("|K" + (rotator + 1) + ":" + String.Join(":", (from it in corrs select it.ToString()).ToArray()));
-				byte[] buffer = ReadMessage(72);
+				ReadMessage(72);
 			}
 			finally { Monitor.Exit(Lock); }
 		}
@@ -778,7 +778,7 @@ namespace JalviRio.ZalveRex.Rotator.Client
 			{
 				Monitor.Enter(Lock);
 				SendMessage("|S");
-				byte[] buffer = ReadMessage(72);
+				ReadMessage(72);
 			}
 			finally { Monitor.Exit(Lock); }
 		}
@@ -791,7 +791,7 @@ namespace JalviRio.ZalveRex.Rotator.Client
 				// "Beam" gives "|c1010095A  -5Beam        " (26 characters).
 				string t = String.Format("|c{0}{1:D3}{2:D3}A{3}{4}", ix, rotator.Limit_CW, rotator.Limit_CCW, rotator.Offset.ToString().PadLeft(4).Substring(0, 4), rotator.Name.PadRight(12).Substring(0, 12));
 				SendMessage(t);
-				byte[] buffer = ReadMessage(72);
+				ReadMessage(72);
 			}
 			finally { Monitor.Exit(Lock); }
 		}
