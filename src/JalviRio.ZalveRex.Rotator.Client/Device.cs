@@ -429,7 +429,7 @@ namespace JalviRio.ZalveRex.Rotator.Client
 							Thread.Sleep(100);
 						}
 						r.Rotation = 0;
-						saveSimulator();
+						SaveSimulator();
 					});
 					t.Start();
 				}
@@ -444,12 +444,12 @@ namespace JalviRio.ZalveRex.Rotator.Client
 						// 999 marks a move that has no goto target.
 						r.Target = 999;
 						r.Start = 999;
-						// e is the limit in the direction of travel. Starting on it, one step is
+						// limit is the one in the direction of travel. Starting on it, one step is
 						// taken first so the loop does not end at once.
-						int e = r.Rotation == 1 ? r.Limit_CW : r.Limit_CCW;
-						if (r.Azimuth == e)
+						int limit = r.Rotation == 1 ? r.Limit_CW : r.Limit_CCW;
+						if (r.Azimuth == limit)
 							r.Azimuth+=effect;
-						while (r.Azimuth != e && r.IsRotating)
+						while (r.Azimuth != limit && r.IsRotating)
 						{
 							Monitor.Enter(Lock);
 							if (effect == -1 && r.Azimuth == 0)
@@ -462,7 +462,7 @@ namespace JalviRio.ZalveRex.Rotator.Client
 							Thread.Sleep(100);
 						}
 						r.Rotation = 0;
-						saveSimulator();
+						SaveSimulator();
 					});
 					t.Start();
 				}
@@ -483,7 +483,7 @@ namespace JalviRio.ZalveRex.Rotator.Client
 					// skipped.
 					r.Offset = Int32.Parse(message.Substring(10, 4));
 					r.Name = message.Substring(14, 12).TrimEnd();
-					saveSimulator();
+					SaveSimulator();
 				}
 			}
 			catch { }
@@ -491,7 +491,7 @@ namespace JalviRio.ZalveRex.Rotator.Client
 		/// <summary>
 		/// Only names, azimuths and limits are persisted.
 		/// </summary>
-		private void saveSimulator()
+		private void SaveSimulator()
 		{
 			Registry.SetValue("R1.Name", Simulator.Rotators[0].Name);
 			Registry.SetValue("R1.Azimuth", Simulator.Rotators[0].Azimuth);
@@ -657,7 +657,7 @@ namespace JalviRio.ZalveRex.Rotator.Client
 			try
 			{
 				if(IsSimulator)
-					saveSimulator();
+					SaveSimulator();
 				Rotators.Clear();
 				try
 				{
