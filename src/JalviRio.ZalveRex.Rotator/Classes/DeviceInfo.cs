@@ -21,16 +21,16 @@ namespace JalviRio.ZalveRex.Rotator.Classes
             string info = System.Text.Encoding.UTF8.GetString(data);
             // Each name is a fixed 12-character field that may contain spaces, followed by an
             // azimuth of up to three space-padded digits. Trim removes the name padding.
-            var e = System.Text.RegularExpressions.Regex.Match
+            var m = System.Text.RegularExpressions.Regex.Match
                 (info, @"^([.\S]+)\s(.{12})([\s\d]{1,3})\s(.{12})([\s\d]{1,3})$");
             // Without a match, version and names stay null and both azimuths stay zero.
-            if(e.Success)
+            if(m.Success)
             {
-                this.Version = e.Groups[1].Value;
-                this.R1_Name = e.Groups[2].Value.Trim();
-                this.R1_Azimuth = int.Parse(e.Groups[3].Value);
-                this.R2_Name = e.Groups[4].Value.Trim();
-                this.R2_Azimuth = int.Parse(e.Groups[5].Value);
+                this.Version = m.Groups[1].Value;
+                this.R1_Name = m.Groups[2].Value.Trim();
+                this.R1_Azimuth = int.Parse(m.Groups[3].Value);
+                this.R2_Name = m.Groups[4].Value.Trim();
+                this.R2_Azimuth = int.Parse(m.Groups[5].Value);
             }
 
             this.EndPoint = client;
